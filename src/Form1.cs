@@ -298,7 +298,7 @@ namespace jxr2jpg
             if (args != null) argument = argument + " -- " + args;
 
             ProcessStartInfo psi = new ProcessStartInfo();
-            psi.FileName = $"\"{blenderPath}\"";
+            psi.FileName = blenderPath;
             psi.Arguments = argument;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
