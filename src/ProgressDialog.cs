@@ -45,7 +45,7 @@ namespace jxr2jpg
             {
                 Minimum = 0,
                 Maximum = maxCount,
-                Value = doneCount + 1,
+                Value = doneCount,
                 Dock = DockStyle.Fill
             };
 
@@ -102,12 +102,7 @@ namespace jxr2jpg
             }
 
             doneCount++;
-            // The bar stays one step ahead of the count (Value = done + 1) and is capped at
-            // Maximum; with 3 files it shows 1, 2, 3, 3 while the label reads 1/3, 2/3, 3/3.
-            if (doneCount < maxCount)
-            {
-                bar.Value = doneCount + 1;
-            }
+            bar.Value = doneCount;
 
             progressLabel.Text = $"{doneCount} / {maxCount}";
         }
