@@ -282,8 +282,7 @@ namespace jxr2jpg
 
                 for (var i = 0; i < pixelBytes.Length; i += 4)
                 {
-                    var f = BitConverter.ToSingle(pixelBytes, i);
-                    bw.Write(f);
+                    bw.Write(BitConverter.ToSingle(pixelBytes, i));
                 }
             }
         }
@@ -501,7 +500,7 @@ if __name__ == '__main__':
 ";
             // The script is rewritten on every start, so the embedded text is what always runs.
             this.bin2JpgPath = Path.Combine(this.exeDirPath, "bin2jpg.py");
-            System.IO.File.WriteAllText(bin2JpgPath, script);
+            File.WriteAllText(bin2JpgPath, script);
         }
 
         private void FetchLooks()
@@ -518,7 +517,7 @@ for look in ocio.GetCurrentConfig().getLookNames():
     print(f'LOOK: {look}')
 ";
             var scriptPath = Path.Combine(this.exeDirPath, "dump_looks.py");
-            System.IO.File.WriteAllText(scriptPath, script);
+            File.WriteAllText(scriptPath, script);
 
             var content = RunBlender(scriptPath);
             foreach (var line in content.Split('\n'))
